@@ -53,7 +53,7 @@ namespace NativePrinterLibrary.Tests
             for (int i = 0; i < 300; i++)
             {
                 pdf = Directory.GetFiles(PdfFolder, "*.pdf").FirstOrDefault();
-                if (pdf != null && Run("pdfinfo", pdf, out _) == 0)
+                if (pdf != null && Run("pdfinfo", "\"" + pdf + "\"", out _) == 0)
                     return result;
                 Thread.Sleep(100);
             }
@@ -165,7 +165,7 @@ namespace NativePrinterLibrary.Tests
             var server = new HttpListener();
             server.Prefixes.Add(url);
             server.Start();
-            var serving = server.GetContextAsync().ContinueWith(t =>
+            server.GetContextAsync().ContinueWith(t =>
             {
                 using (var logo = new Bitmap(100, 30))
                 using (var png = new MemoryStream())
