@@ -262,20 +262,22 @@ namespace NativePrinterLibrary
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 WebRequest webrequest = WebRequest.Create(URL);
-                var response = webrequest.GetResponse();
-                BinaryReader binaryreader = new BinaryReader(response.GetResponseStream());
-                MemoryStream memorystream = new MemoryStream();
-
-                byte[] buffer = new byte[10000];
-                int bytesread = binaryreader.Read(buffer, 0, 10000);
-                while (bytesread > 0)
+                using (var response = webrequest.GetResponse())
                 {
-                    memorystream.Write(buffer, 0, bytesread);
-                    bytesread = binaryreader.Read(buffer, 0, 10000);
+                    BinaryReader binaryreader = new BinaryReader(response.GetResponseStream());
+                    MemoryStream memorystream = new MemoryStream();
+
+                    byte[] buffer = new byte[10000];
+                    int bytesread = binaryreader.Read(buffer, 0, 10000);
+                    while (bytesread > 0)
+                    {
+                        memorystream.Write(buffer, 0, bytesread);
+                        bytesread = binaryreader.Read(buffer, 0, 10000);
+                    }
+                    // GDI+ needs the stream to stay open for as long as the Bitmap is in use, so the
+                    // MemoryStream must not be disposed here.
+                    return new Bitmap(memorystream);
                 }
-                // GDI+ needs the stream to stay open for as long as the Bitmap is in use, so the
-                // MemoryStream must not be disposed here.
-                return new Bitmap(memorystream);
             }
             catch (Exception e)
             {

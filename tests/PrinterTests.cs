@@ -165,23 +165,38 @@ namespace NativePrinterLibrary.Tests
             var server = new HttpListener();
             server.Prefixes.Add(url);
             server.Start();
-            server.GetContextAsync().ContinueWith(t =>
+            new Thread(() =>
             {
-                using (var logo = new Bitmap(100, 30))
-                using (var png = new MemoryStream())
+                while (true)
                 {
-                    using (var graphics = Graphics.FromImage(logo))
-                        graphics.Clear(Color.Red);
-                    logo.Save(png, System.Drawing.Imaging.ImageFormat.Png);
-                    t.Result.Response.OutputStream.Write(png.ToArray(), 0, (int)png.Length);
-                    t.Result.Response.Close();
+                    HttpListenerContext context;
+                    try { context = server.GetContext(); } catch { return; }
+                    using (var logo = new Bitmap(100, 30))
+                    using (var png = new MemoryStream())
+                    {
+                        using (var graphics = Graphics.FromImage(logo))
+                            graphics.Clear(Color.Red);
+                        logo.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                        context.Response.ContentLength64 = png.Length;
+                        context.Response.OutputStream.Write(png.ToArray(), 0, (int)png.Length);
+                        context.Response.Close();
+                    }
                 }
-            });
+            }) { IsBackground = true }.Start();
             try
             {
                 string result = Print(out string pdf, Item("imageUrl", url + "logo.png"));
                 Assert.Null(result);
                 Assert.Equal(new[] { new Size(200, 60) }, Images(pdf));
+
+                // Each fetch gives its connection back, so more fetches than a host's two
+                // connections all finish.
+                var printer = new Printer();
+                for (int i = 0; i < 3; i++)
+                {
+                    var fetch = System.Threading.Tasks.Task.Run(() => printer.LoadImageFromURL(url + "logo.png"));
+                    Assert.True(fetch.Wait(10000), "fetch " + i + " hung");
+                }
             }
             finally
             {
