@@ -36,6 +36,7 @@ namespace NativePrinterLibrary
 
             this.fontName = (string) input.fontName;
             this.imageWidth = (int) input.imageWidth;
+            this.logoError = "";
             this.Init();
 
             foreach (dynamic o in input.data)
@@ -72,8 +73,8 @@ namespace NativePrinterLibrary
 
             return await Task.Run<string>(() =>
             {
-                // The result is null unless a logo download failed, since only LoadImageFromURL
-                // sets logoError.
+                // The result is null unless a logo download of this call failed, since only
+                // LoadImageFromURL sets logoError.
                 return (this.logoError.Length > 0) ? this.logoError : null;
             });
         }
@@ -134,6 +135,7 @@ namespace NativePrinterLibrary
                     // are queued.
                     Image i = bcGen.Encode(TYPE.CODE128, barcode.Code);
                     y += this.DrawImage(i, e.Graphics, x, y);
+                    i.Dispose();
                     y += this.DrawString(barcode.Text, fontRegular, e.Graphics, x, y);
 
                 }
@@ -141,6 +143,7 @@ namespace NativePrinterLibrary
                 {
                     Bitmap resized = ResizeBitmap((Bitmap)o, imageWidth);
                     y += this.DrawImage(resized, e.Graphics, x, y);
+                    resized.Dispose();
                 }
                 else if (o is PrinterLine)
                 {
