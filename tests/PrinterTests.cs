@@ -165,22 +165,24 @@ namespace NativePrinterLibrary.Tests
             var server = new HttpListener();
             server.Prefixes.Add(url);
             server.Start();
+            byte[] png;
+            using (var logo = new Bitmap(100, 30))
+            using (var stream = new MemoryStream())
+            {
+                using (var graphics = Graphics.FromImage(logo))
+                    graphics.Clear(Color.Red);
+                logo.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                png = stream.ToArray();
+            }
             new Thread(() =>
             {
                 while (true)
                 {
                     HttpListenerContext context;
                     try { context = server.GetContext(); } catch { return; }
-                    using (var logo = new Bitmap(100, 30))
-                    using (var png = new MemoryStream())
-                    {
-                        using (var graphics = Graphics.FromImage(logo))
-                            graphics.Clear(Color.Red);
-                        logo.Save(png, System.Drawing.Imaging.ImageFormat.Png);
-                        context.Response.ContentLength64 = png.Length;
-                        context.Response.OutputStream.Write(png.ToArray(), 0, (int)png.Length);
-                        context.Response.Close();
-                    }
+                    context.Response.ContentLength64 = png.Length;
+                    context.Response.OutputStream.Write(png, 0, png.Length);
+                    context.Response.Close();
                 }
             }) { IsBackground = true }.Start();
             try
