@@ -271,11 +271,11 @@ namespace NativePrinterLibrary
                     MemoryStream memorystream = new MemoryStream();
 
                     byte[] buffer = new byte[10000];
-                    int bytesread = binaryreader.Read(buffer, 0, 10000);
+                    int bytesread = binaryreader.Read(buffer, 0, buffer.Length);
                     while (bytesread > 0)
                     {
                         memorystream.Write(buffer, 0, bytesread);
-                        bytesread = binaryreader.Read(buffer, 0, 10000);
+                        bytesread = binaryreader.Read(buffer, 0, buffer.Length);
                     }
                     // GDI+ needs the stream to stay open for as long as the Bitmap is in use, so the
                     // MemoryStream must not be disposed here.
