@@ -43,21 +43,21 @@ namespace NativePrinterLibrary
             {
 
                 // Items with an unrecognised type are skipped without error.
-                switch ((o.type as string))
+                switch (o.type as string)
                 {
                     case "imageUrl":
-                        Logo = LoadImageFromURL((o.text));
+                        Logo = LoadImageFromURL(o.text);
                         this.PrintImage(this.Logo);
                         break;
                     case "text":
                         // Missing isBold or isCentered keys default to false. The cast requires
                         // each data item to expose its members as a dictionary.
-                        var isBold = (((IDictionary<string, object>) o).ContainsKey("isBold")) ? (bool) o.isBold : false;
-                        var isCentered = (((IDictionary<string, object>) o).ContainsKey("isCentered")) ? (bool) o.isCentered : false;
-                        this.PrintText((o.text), isBold, isCentered);
+                        var isBold = ((IDictionary<string, object>) o).ContainsKey("isBold") ? (bool) o.isBold : false;
+                        var isCentered = ((IDictionary<string, object>) o).ContainsKey("isCentered") ? (bool) o.isCentered : false;
+                        this.PrintText(o.text, isBold, isCentered);
                         break;
                     case "barcode":
-                        this.PrintBarcode((o.text));
+                        this.PrintBarcode(o.text);
                         break;
                     case "line":
                         this.PrintLine();
@@ -170,14 +170,14 @@ namespace NativePrinterLibrary
 
             graphics.DrawImage(image, x + w, y);
             // Each image is followed by a fixed 10-unit gap before the next item.
-            return (image.Height + 10);
+            return image.Height + 10;
         }
         public Bitmap ResizeBitmap(Bitmap original, int width)
         {
             // The height keeps the source aspect ratio. For example, an 800x200 logo resized to
             // width 400 becomes 400x100. Decimal arithmetic avoids integer division truncating the
             // ratio to zero.
-            int height = Convert.ToInt32((Convert.ToDecimal(original.Height) / Convert.ToDecimal(original.Width) * Convert.ToDecimal(width)));
+            int height = Convert.ToInt32(Convert.ToDecimal(original.Height) / Convert.ToDecimal(original.Width) * Convert.ToDecimal(width));
             Bitmap resized = new Bitmap(width, height);
 
             using (Graphics graphics = Graphics.FromImage(resized))
