@@ -6,8 +6,8 @@ namespace NativePrinterLibrary
     {
         static void Main()
         {
-            // Printer is constructed only for its side effects; the instance is never used.
-            var printer = new Printer();
+            // Printer is constructed only for its side effects.
+            new Printer();
             Console.WriteLine("All good");
         }
     }

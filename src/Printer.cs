@@ -234,8 +234,7 @@ namespace NativePrinterLibrary
                 // lineCharCount 32 and a 10-character text, it adds 11 spaces.
                 text = new string(' ', Math.Max(1, ((lineCharCount - text.Length) / 2))) + text;
             }
-            PrinterText t = new PrinterText(text, isBold);
-            printObjects.Add(t);
+            printObjects.Add(new PrinterText(text, isBold));
         }
 
 
