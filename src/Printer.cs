@@ -133,9 +133,9 @@ namespace NativePrinterLibrary
                     Barcode barcode = (Barcode)o;
                     // Barcodes are encoded as Code128 only when the page is drawn, not when they
                     // are queued.
-                    Image i = bcGen.Encode(TYPE.CODE128, barcode.Code);
-                    y += this.DrawImage(i, e.Graphics, x, y);
-                    i.Dispose();
+                    Image image = bcGen.Encode(TYPE.CODE128, barcode.Code);
+                    y += this.DrawImage(image, e.Graphics, x, y);
+                    image.Dispose();
                     y += this.DrawString(barcode.Text, fontRegular, e.Graphics, x, y);
 
                 }
