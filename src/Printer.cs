@@ -232,7 +232,7 @@ namespace NativePrinterLibrary
             {
                 // The padding is half the spare width, but at least one space. For example, with
                 // lineCharCount 32 and a 10-character text, it adds 11 spaces.
-                text = new string(' ', Math.Max(1, ((lineCharCount - text.Length) / 2))) + text;
+                text = new string(' ', Math.Max(1, (lineCharCount - text.Length) / 2)) + text;
             }
             printObjects.Add(new PrinterText(text, isBold));
         }
@@ -242,7 +242,7 @@ namespace NativePrinterLibrary
         {
             // The label under the barcode is padded the same way. A code longer than lineCharCount
             // still gets one leading space, and the encoded bars use the unpadded code.
-            string balanced = new string(' ', Math.Max(1, ((lineCharCount - barcode.Length) / 2))) + barcode;
+            string balanced = new string(' ', Math.Max(1, (lineCharCount - barcode.Length) / 2)) + barcode;
             printObjects.Add(new Barcode(barcode, balanced));
         }
 
